@@ -5,7 +5,6 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Application.CuentaCorriente.Inscriptions.UnEnrollment;
-using Application.Datatables;
 using Application.DTOs;
 using Application.ExternalServices;
 using Application.Inscriptions;

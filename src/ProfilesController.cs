@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using Application.Core;
 using Application.Profiles;
-using Application.Profiles.Addresses;
-using Application.Profiles.UploadImage;
 using Domain;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -1,0 +1,8 @@
+namespace Application.Inscriptions.Approve
+{
+    public class ApproveDto
+    {
+        public string AppUserId { get; set; }
+        public int CodigoCursoId { get; set; }
+    }
+}
