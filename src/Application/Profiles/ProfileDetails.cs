@@ -26,15 +26,10 @@ namespace Application.Profiles
 
             public async Task<Result<Profile>> Handle(Query request, CancellationToken cancellationToken)
             {
-                var profile = await _context.User
-                    .Where(u => u.UserName == request.userName)
-                    .Select(u => new Profile
-                    {
-                        UserName = u.UserName,
-                        Email = u.Email,
-                        Nombres = _context.SGPersona.Where(p => p.AppUserId == u.Id).Select(p => p.Nombres).FirstOrDefault(),
-                        Apellidos = _context.SGPersona.Where(p => p.AppUserId == u.Id).Select(p => p.Apellidos).FirstOrDefault()
-                    })
+                var profile = await (from u in _context.User
+                                     where u.UserName == request.userName
+                                     from p in _context.SGPersona.Where(p => p.AppUserId == u.Id).DefaultIfEmpty()
+                                     select new Profile { UserName = u.UserName, Email = u.Email, Nombres = p.Nombres, Apellidos = p.Apellidos })
                     .FirstOrDefaultAsync(cancellationToken);
                 return Result<Profile>.Success(profile);
             }
