@@ -146,11 +146,11 @@ namespace API.Controllers
             }
             
             //fin validaciones para estudiantes con o sin preinscripcion
-            if (inscriptions.Solicitud == "preinscripcion" && editions[0].PreInscripcion != true )
+            if (inscriptions.Solicitud.ToLower() == "preinscripcion" && editions[0].PreInscripcion != true )
             {
                 return Content("La edicion a la cual esta realizando la solicitud no cuenta con configuracion de preinscripcion");
             }
-            if (inscriptions.Solicitud == "inscripcion" && editions[0].PreInscripcion == true )
+            if (inscriptions.Solicitud.ToLower() == "inscripcion" && editions[0].PreInscripcion == true )
             {
                 return Content("La edicion a la cual esta realizando la solicitud no cuenta con la configuracion para inscripcion");
             }
@@ -171,7 +171,7 @@ namespace API.Controllers
                 {
                     return Content("El convenio aún se encuentra en fase de análisis, aún no puede realizar su inscripción.");
                 }
-                int countStudentInInstitution = await _context.CATInscripciones.Where(w => w.CodigoInstitucional == inscriptions.CodigoInstitucional).Select(s => s.AppUserId).CountAsync();
+                int countStudentInInstitution = await _context.CATInscripciones.Where(w => w.CATEdicionesId == editions[0].Id && w.CodigoInstitucional == inscriptions.CodigoInstitucional).Select(s => s.AppUserId).CountAsync();
                 if (countStudentInInstitution > 0 && query.Participantes <= countStudentInInstitution)
                 {
                     return Content("Se ha llegado al límite de participantes permitidos para este convenio");
@@ -194,7 +194,7 @@ namespace API.Controllers
             {
                 if(has_asigned_this_course == null || 
                         has_assignation(-1,inscriptions.AppUserId, inscriptions.CodigoCursoId )) {
-                    if(inscriptions.Solicitud == "preinscripcion") {
+                    if(inscriptions.Solicitud.ToLower() == "preinscripcion") {
                         var insc = new CATInscripciones
                         {
                             AppUserId = inscriptions.AppUserId,
@@ -263,8 +263,8 @@ namespace API.Controllers
                     
                     
 
-                    decimal OrignialPayForInscription = (int)Math.Round(Convert.ToDouble(has_exoneration.porcentaje_de_solicitud) /
-                                                              Convert.ToDouble(montoInscripciones.Monto) * 100);
+                    decimal OrignialPayForInscription = (int)Math.Round(Convert.ToDouble(has_exoneration.porcentaje_de_solicitud) *
+                                                              Convert.ToDouble(montoInscripciones.Monto) / 100);
                     montoexoneracion = ApplyToInscription ?  montoInscripciones.Monto - OrignialPayForInscription : montoInscripciones.Monto;
                     has_exoneration.Estado = 2;
                 }
@@ -377,6 +377,7 @@ namespace API.Controllers
                     await _mailService.SendEmailAsync(user.Email,"Bienvenido", mailBody);
 
                 }catch(Exception) {
+                    return Content("Registro creado, pero ocurrio un error al inscribir en Moodle o al enviar el correo, por favor contacte al administrador.");
                 }
                 return Content("Registro creado exitosamente");                    
 

@@ -147,6 +147,9 @@ namespace API.Tests
             Assert.Equal("200 El codigo institucional que esta ingresando es incorrecto o no pertenece a esta edición.", await Post("", 112, codigo: "X"));
             await Post("", 112);
             Assert.Equal("200 El estudiante ya se encuentra asignado en este curso", await Post("", 112));
+            Seed(113);
+            Db(c => c.User.Find("u113").Email = null);
+            Assert.StartsWith("200 Registro creado, pero ocurrio un error", await Post("", 113));
         }
 
         [Fact]
@@ -159,7 +162,7 @@ namespace API.Tests
                 c.CATConvenios.Add(new CATConvenios { CATEdicionesId = 120, CodigoInstitucional = "INST", SGTEntidad = new SGTEntidad { Entidad = "Ministerio" }, EstadoConvenio = 4, Participantes = 1, Monto = 1000, Descuento = 10 });
                 c.CATConvenios.Add(new CATConvenios { CATEdicionesId = 121, CodigoInstitucional = "PEND", SGTEntidad = new SGTEntidad { Entidad = "Banco" }, EstadoConvenio = 1, Participantes = 5 });
                 c.CCTExoneracionesTransXCursos.Add(new CCTExoneracionesTransXCursos { Id = 121, Transacciones = "MENSUALIDAD;PAGO DE INSCRIPCION" });
-                return c.CCTExoneraciones.Add(new CCTExoneraciones { UserAlumnoId = "u121", CATEdicionesId = 121, Estado = 1, Transacciones = 121, porcentaje_de_solicitud = 100 });
+                return c.CCTExoneraciones.Add(new CCTExoneraciones { UserAlumnoId = "u121", CATEdicionesId = 121, Estado = 1, Transacciones = 121, porcentaje_de_solicitud = 40 });
             });
 
             Assert.Equal("200 El convenio aún se encuentra en fase de análisis, aún no puede realizar su inscripción.", await Post("", 121, codigo: "PEND"));
@@ -173,7 +176,7 @@ namespace API.Tests
                 Assert.Equal((900m, 0m), (cuenta.SaldoInicial, cuenta.SaldoActual));
                 Assert.Equal(new[] { (1, 900m, 3), (2, 900m, 3) }, c.CCTMovimientos.Where(x => x.IdCliente == "u120").OrderBy(x => x.Id).AsEnumerable().Select(x => (x.CodigoTipoTransaccion, x.Monto, x.Origen)));
                 Assert.Equal("Ministerio", c.CATInscripciones.Single(x => x.AppUserId == "u120").Institucion);
-                Assert.Equal(210m, c.CCTCuenta.Single(x => x.IdCliente == "u121").SaldoInicial);
+                Assert.Equal(150m, c.CCTCuenta.Single(x => x.IdCliente == "u121").SaldoInicial);
                 Assert.Equal(2, c.CCTExoneraciones.Single(x => x.UserAlumnoId == "u121").Estado);
                 return 0;
             });
