@@ -95,7 +95,7 @@ namespace API.Controllers
                                                 .ToListAsync();
             
             var user = _context.User.FirstOrDefault(x => x.Id == inscriptions.AppUserId);
-            var query = new CATConvenios();
+            var convenio = new CATConvenios();
             bool ApplyToInscription = false;
             int userId = 0;
             var setoperation = new SetOperaciones(_context,_userAccessor);
@@ -155,7 +155,7 @@ namespace API.Controllers
                 return Content("La edicion a la cual esta realizando la solicitud no cuenta con la configuracion para inscripcion");
             }
                 // Resto de código para inscripción, cuando el estudiante ingresa el codigo del convenio
-            query = _context.CATConvenios
+            convenio = _context.CATConvenios
                 .Where(x => x.CATEdicionesId == editions[0].Id && x.CodigoInstitucional == inscriptions.CodigoInstitucional)
                 .Include(x => x.SGTEntidad)
                 .SingleOrDefault();
@@ -163,24 +163,24 @@ namespace API.Controllers
             string CodeInstitution = String.Empty;
             double discount = 0;
             double amountWithDiscount = 0;
-            double bht = 0;
+            double amountPerParticipant = 0;
 
-            if (query != null)
+            if (convenio != null)
             {
-                if (query.EstadoConvenio != 4)
+                if (convenio.EstadoConvenio != 4)
                 {
                     return Content("El convenio aún se encuentra en fase de análisis, aún no puede realizar su inscripción.");
                 }
                 int countStudentInInstitution = await _context.CATInscripciones.Where(w => w.CATEdicionesId == editions[0].Id && w.CodigoInstitucional == inscriptions.CodigoInstitucional).Select(s => s.AppUserId).CountAsync();
-                if (countStudentInInstitution > 0 && query.Participantes <= countStudentInInstitution)
+                if (countStudentInInstitution > 0 && convenio.Participantes <= countStudentInInstitution)
                 {
                     return Content("Se ha llegado al límite de participantes permitidos para este convenio");
                 }
-                discount = Convert.ToDouble(query.Monto) * (Convert.ToDouble(query.Descuento) / 100.0);
-                amountWithDiscount = Convert.ToDouble(query.Monto) - discount;
-                bht = amountWithDiscount / query.Participantes;
-                EntityName = query.SGTEntidad.Entidad;
-                CodeInstitution = query.CodigoInstitucional;
+                discount = Convert.ToDouble(convenio.Monto) * (Convert.ToDouble(convenio.Descuento) / 100.0);
+                amountWithDiscount = Convert.ToDouble(convenio.Monto) - discount;
+                amountPerParticipant = amountWithDiscount / convenio.Participantes;
+                EntityName = convenio.SGTEntidad.Entidad;
+                CodeInstitution = convenio.CodigoInstitucional;
             }
             else
             {
@@ -263,9 +263,9 @@ namespace API.Controllers
                     
                     
 
-                    decimal OrignialPayForInscription = (int)Math.Round(Convert.ToDouble(has_exoneration.porcentaje_de_solicitud) *
+                    decimal exonerationDiscount = (int)Math.Round(Convert.ToDouble(has_exoneration.porcentaje_de_solicitud) *
                                                               Convert.ToDouble(montoInscripciones.Monto) / 100);
-                    montoexoneracion = ApplyToInscription ?  montoInscripciones.Monto - OrignialPayForInscription : montoInscripciones.Monto;
+                    montoexoneracion = ApplyToInscription ?  montoInscripciones.Monto - exonerationDiscount : montoInscripciones.Monto;
                     has_exoneration.Estado = 2;
                 }
                 else
@@ -294,8 +294,8 @@ namespace API.Controllers
                     Cuenta = account,
                     CodigoTipoCuenta = Convert.ToInt32(course.CodigoCurso.Substring(0, 2)),
                     FechaApertura = now,
-                    SaldoInicial = query == null || string.IsNullOrEmpty(inscriptions.CodigoInstitucional) ? montoexoneracion : (decimal)bht,
-                    SaldoActual = query == null || string.IsNullOrEmpty(inscriptions.CodigoInstitucional) ? montoexoneracion : (decimal)bht,
+                    SaldoInicial = convenio == null || string.IsNullOrEmpty(inscriptions.CodigoInstitucional) ? montoexoneracion : (decimal)amountPerParticipant,
+                    SaldoActual = convenio == null || string.IsNullOrEmpty(inscriptions.CodigoInstitucional) ? montoexoneracion : (decimal)amountPerParticipant,
                     FechaUltimoMovimiento = now,
                     Descripcion = editions[0].CATCursos.Nombre,
                     LimiteDeCredito = 0.00M,
@@ -309,16 +309,16 @@ namespace API.Controllers
                 {
                     var operation = new SetOperaciones(_context,_userAccessor);
                     //codigo nuevo para cuenta.
-                    if (query != null)
+                    if (convenio != null)
                     {    
-                        if (query.PagoExoneracion == 1)
+                        if (convenio.PagoExoneracion == 1)
                         {
-                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)bht, Convert.ToString(course.CodigoCurso), 0, 3);
+                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)amountPerParticipant, Convert.ToString(course.CodigoCurso), 0, 3);
                         }
                         else
                         {
-                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)bht, Convert.ToString(course.CodigoCurso), 0, 3);
-                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 2, (decimal)bht, Convert.ToString(course.CodigoCurso), 0, 3);
+                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)amountPerParticipant, Convert.ToString(course.CodigoCurso), 0, 3);
+                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 2, (decimal)amountPerParticipant, Convert.ToString(course.CodigoCurso), 0, 3);
                             //Prevenimos que el descuento quede registrado en la cuenta, debido a que merma el Balance de la cuenta del estudiante.
                             cct.SaldoActual = decimal.Zero;
                         }
