@@ -95,11 +95,10 @@ namespace API.Controllers
                                                 .ToListAsync();
             
             var user = _context.User.FirstOrDefault(x => x.Id == inscriptions.AppUserId);
-            var convenio = new CATConvenios();
+            CATConvenios convenio;
             bool ApplyToInscription = false;
             int userId = 0;
-            var setoperation = new SetOperaciones(_context,_userAccessor);
-            var has_asigned_this_course = new CATInscripciones();
+            CATInscripciones has_asigned_this_course;
             // Control de errores basado en condiciones
 
             if (course == null)
@@ -204,8 +203,7 @@ namespace API.Controllers
                             CATDelegacionesId = delegacion
                         };
                         _context.CATInscripciones.Add(insc); 
-                        int add = Convert.ToInt32(editions[0].CupoActual) + 1;
-                        editions[0].CupoActual = add;
+                        editions[0].CupoActual += 1;
                         await _context.SaveChangesAsync();
                     } else {
                         return Content("El curso cuenta con una configuracion de preinscripcion, sin embargo la solicitud que se esta realizando no es de preinscripcion");
@@ -313,19 +311,19 @@ namespace API.Controllers
                     {    
                         if (convenio.PagoExoneracion == 1)
                         {
-                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)amountPerParticipant, Convert.ToString(course.CodigoCurso), 0, 3);
+                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)amountPerParticipant, course.CodigoCurso, 0, 3);
                         }
                         else
                         {
-                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)amountPerParticipant, Convert.ToString(course.CodigoCurso), 0, 3);
-                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 2, (decimal)amountPerParticipant, Convert.ToString(course.CodigoCurso), 0, 3);
+                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, (decimal)amountPerParticipant, course.CodigoCurso, 0, 3);
+                            operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 2, (decimal)amountPerParticipant, course.CodigoCurso, 0, 3);
                             //Prevenimos que el descuento quede registrado en la cuenta, debido a que merma el Balance de la cuenta del estudiante.
                             cct.SaldoActual = decimal.Zero;
                         }
                     }
                     else
                     {
-                        operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, montoexoneracion, Convert.ToString(course.CodigoCurso), 0, 0);
+                        operation.CreateMovement(inscriptions.AppUserId, cct.Cuenta, 1, montoexoneracion, course.CodigoCurso, 0, 0);
                     }
                 }
                 catch (Exception)
@@ -344,8 +342,7 @@ namespace API.Controllers
                     CATDelegacionesId = delegacion
                 };
 
-                int add = Convert.ToInt32(editions[0].CupoActual) + 1;
-                editions[0].CupoActual = add;
+                editions[0].CupoActual += 1;
                 _context.CATInscripciones.Add(insc); 
                 await _context.SaveChangesAsync();
                 persona = _context.SGPersona.FirstOrDefault(x => x.AppUserId == inscriptions.AppUserId);
@@ -388,11 +385,9 @@ namespace API.Controllers
         }
         private string GenerateSimplePassword()
         {
-                var result = new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyz0123456789*$", 12)
+                return new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyz0123456789*$", 12)
                 .Select(s => s[RandomNumberGenerator.GetInt32(s.Length)])
                 .ToArray());
-
-                return result;
         }
 
         [HttpPost("ApprovePreInscription")]

@@ -34,9 +34,7 @@ namespace API.Controllers
             
             string templatePath = Path.Combine(_env.ContentRootPath + "/Mailing/notification.htm");
             string embeddedHTML = System.IO.File.ReadAllText(templatePath) ;
-            string body = String.Empty;
-
-            body = embeddedHTML.Replace("[MESSAGE]", model.Message ?? "");
+            string body = embeddedHTML.Replace("[MESSAGE]", model.Message ?? "");
             await _mailService.SendEmailAsync(model.To,
                                                   model.Subject,
                                                   body);
